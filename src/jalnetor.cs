@@ -427,8 +427,8 @@ namespace jalnetor
 			jalneTorDLL.DPDESTCALLBACKINFO info = (jalneTorDLL.DPDESTCALLBACKINFO)Marshal.PtrToStructure(reserved, typeof(jalneTorDLL.DPDESTCALLBACKINFO));
 			
 			DestinationCallbackInfo callbackInfo = new DestinationCallbackInfo();
-			// ftCapture is used directly as DateTime ticks, with no conversion from another epoch.
-			callbackInfo.dtCapture		= new DateTime((long)info.ftCapture);
+			// ftCapture is a FILETIME: 100 ns units since 1601-01-01 UTC.
+			callbackInfo.dtCapture		= DateTime.FromFileTimeUtc((long)info.ftCapture);
 			callbackInfo.dwSize			= info.dwSize;
 			callbackInfo.dwWidth		= info.dwWidth;
 			callbackInfo.dwHeight		= info.dwHeight;
@@ -473,7 +473,11 @@ namespace jalnetor
 		public DestinationSurface Duplicate()
 		{
 			DestinationSurface dest = new DestinationSurface();
-			dest.m_hDest = this.m_hDest;
+			dest.m_hDest = jalneTorDLL.dpDuplicateDest(this.m_hDest);
+			if(dest.m_hDest == IntPtr.Zero)
+			{
+				throw new DestinationException();
+			}
 			return dest;
 		}
 
@@ -628,8 +632,12 @@ namespace jalnetor
 	{
 		public VGADestination(int x, int y, int width, int height)
 		{
-			throw new DestinationException();
-
+			Guid guidDisplay = Guid.Empty;
+			m_hDest = jalneTorDLL.dpCreateDestFromVGA(ref guidDisplay, x, y, width, height);
+			if(m_hDest == IntPtr.Zero)
+			{
+				throw new DestinationException();
+			}
 		}
 
 	}
@@ -640,12 +648,20 @@ namespace jalnetor
 		public DestinationContainer()
 		{
 			m_hDest = IntPtr.Zero;
-			throw new DestinationException();
 		}
 
 		public void SetDestinationObjects(DestinationSurface[] destinations)
 		{
-			throw new DestinationException();
+			IntPtr[] handles = new IntPtr[destinations.Length];
+			for(int i = 0; i < destinations.Length; i++)
+			{
+				handles[i] = destinations[i].GetHandle();
+			}
+			m_hDest = jalneTorDLL.dpCreateSurfaceContainer(handles, handles.Length);
+			if(m_hDest == IntPtr.Zero)
+			{
+				throw new DestinationException();
+			}
 		}
 
 		internal IntPtr GetHandle()
