@@ -664,7 +664,7 @@ static void *dpCaptureThread(void *pv)
 		for (i = 0; i < 16; i++)
 		{
 			DPSOURCE *pSource = dpLookup(pDevice->ahSources[i], kindSource);
-			ULONGLONG ullNow = dpNowNS();
+			ULONGLONG ullNow = dpNowNS(), ullPeriodNS;
 			DPFRAME frame;
 			if (pSource == NULL || ullNow < pSource->ullDueNS)
 			{
@@ -680,7 +680,9 @@ static void *dpCaptureThread(void *pv)
 			frame.ftCapture = dpFileTimeNow();
 			dpDeliverFromSource(pDevice->ahSources[i], &frame);
 			pSource->dwFrame++;
-			pSource->ullDueNS = (pSource->ullDueNS + 1000000000ULL / pSource->lRate < ullNow) ? ullNow + 1000000000ULL / pSource->lRate : pSource->ullDueNS + 1000000000ULL / pSource->lRate;
+			/* The next frame is one period on, or one period from now when capture fell behind. */
+			ullPeriodNS = 1000000000ULL / pSource->lRate;
+			pSource->ullDueNS = (pSource->ullDueNS + ullPeriodNS < ullNow ? ullNow : pSource->ullDueNS) + ullPeriodNS;
 		}
 		dpUnlock();
 		usleep(2000);
@@ -1066,12 +1068,13 @@ HANDLE dpCreateSurfaceContainer(HANDLE *pDestSurfaces, LONG lCount)
 {
 	DPDEST *pContainer;
 	HANDLE hDest = NULL;
-	LONG i;
+	LONG i, lValid = 0;
 	dpLock();
-	for (i = 0; pDestSurfaces != NULL && i < lCount && dpLookup(pDestSurfaces[i], kindDest) != NULL; i++)
+	for (i = 0; pDestSurfaces != NULL && i < lCount; i++)
 	{
+		lValid += dpLookup(pDestSurfaces[i], kindDest) != NULL;
 	}
-	if (lCount > 0 && i == lCount)
+	if (lCount > 0 && lValid == lCount)
 	{
 		hDest = dpNewDest(destContainer, &pContainer);
 		pContainer->ppMembers = malloc(sizeof(DPDEST *) * lCount);
