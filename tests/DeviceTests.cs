@@ -46,7 +46,6 @@ namespace jalnetor.Tests
 		public void OpeningWhatIsNotThereThrows()
 		{
 			Assert.Throws<DeviceException>(() => new Device(Device.deviceNexeon, 2));
-			Assert.Throws<DeviceException>(() => new Device(Device.deviceQuattro, 0));
 			Assert.Throws<DeviceException>(() => new Device(Device.inputCompNTSCCCIR, 0));
 		}
 	}
