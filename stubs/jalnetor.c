@@ -151,7 +151,7 @@ typedef struct tagDPDEVICE
 {
 	DPBOARD *pBoard;
 	HANDLE ahSources[16];
-	BOOL bCapturing, bStop;
+	BOOL bCapturing, bStop, bFreeOnExit;
 	pthread_t thCapture;
 	dpCallbackProc pfnTrigger;
 	void *lpTriggerUser;
@@ -679,6 +679,10 @@ static void *dpCaptureThread(void *pv)
 			frame.dwBytes = dpFrameBytes(csRGB32, pSource->lWidth, pSource->lHeight);
 			frame.ftCapture = dpFileTimeNow();
 			dpDeliverFromSource(pDevice->ahSources[i], &frame);
+			if (pDevice->bStop)
+			{
+				break;
+			}
 			pSource->dwFrame++;
 			/* The next frame is one period on, or one period from now when capture fell behind. */
 			ullPeriodNS = 1000000000ULL / pSource->lRate;
@@ -688,20 +692,32 @@ static void *dpCaptureThread(void *pv)
 		usleep(2000);
 		dpLock();
 	}
+	if (pDevice->bFreeOnExit)
+	{
+		free(pDevice);
+	}
 	dpUnlock();
 	return NULL;
 }
 
-static void dpStopCapture(DPDEVICE *pDevice)
+/* Returns TRUE when called from the capture thread itself (a frame callback): that thread then
+   ends by itself once the callback returns. */
+static BOOL dpStopCapture(DPDEVICE *pDevice)
 {
 	if (pDevice->bCapturing)
 	{
 		pDevice->bStop = TRUE;
 		pDevice->bCapturing = FALSE;
+		if (pthread_equal(pDevice->thCapture, pthread_self()))
+		{
+			pthread_detach(pDevice->thCapture);
+			return TRUE;
+		}
 		dpUnlock();
 		pthread_join(pDevice->thCapture, NULL);
 		dpLock();
 	}
+	return FALSE;
 }
 
 /* ---- Boards ---- */
@@ -759,7 +775,7 @@ int dpCloseDevice(HANDLE hDevice)
 		return -1;
 	}
 	dpRemoveHandle(hDevice, kindDevice);
-	dpStopCapture(pDevice);
+	pDevice->bFreeOnExit = dpStopCapture(pDevice);
 	for (i = 0; i < 16; i++)
 	{
 		DPSOURCE *pSource = dpLookup(pDevice->ahSources[i], kindSource);
@@ -770,7 +786,10 @@ int dpCloseDevice(HANDLE hDevice)
 			free(pSource);
 		}
 	}
-	free(pDevice);
+	if (!pDevice->bFreeOnExit)
+	{
+		free(pDevice);
+	}
 	dpUnlock();
 	return 0;
 }
