@@ -157,7 +157,7 @@ typedef struct tagDPDEVICE
 	void *lpTriggerUser;
 } DPDEVICE;
 
-typedef struct { DPDEVICE *pDevice; LONG lWidth, lHeight, lRate; DWORD dwFrame; ULONGLONG ullDueNS; BYTE *pbFrame; } DPSOURCE;
+typedef struct { LONG lWidth, lHeight, lRate; DWORD dwFrame; ULONGLONG ullDueNS; BYTE *pbFrame; } DPSOURCE;
 typedef struct { DWORD dwSize; BYTE *pbData; } DPMEMORY;
 typedef struct { HANDLE hMemory; LONG lWidth, lHeight; DWORD dwColorspace; } DPINPUTSOURCE;
 typedef struct { const BYTE *pbData; LONG lWidth, lHeight, lRate; DWORD dwColorspace, dwBytes; ULONGLONG ftCapture; } DPFRAME;
@@ -905,7 +905,6 @@ HANDLE dpSetDeviceInput(HANDLE hDevice, GUID *guidInput, LONG lSourceNumber, LON
 		if (pSource == NULL)
 		{
 			pSource = calloc(1, sizeof(DPSOURCE));
-			pSource->pDevice = pDevice;
 			pDevice->ahSources[lSourceNumber] = dpNewHandle(kindSource, pSource);
 		}
 		pSource->lWidth = (LONG)config.dwWidth;
@@ -1669,7 +1668,7 @@ typedef struct
 	DWORD (*AddRef)(DPUNKNOWN *pThis);
 	DWORD (*Release)(DPUNKNOWN *pThis);
 } DPUNKNOWNVTBL;
-struct tagDPUNKNOWN { const DPUNKNOWNVTBL *lpVtbl; LONG nRefs; DPBOARD *pBoard; };
+struct tagDPUNKNOWN { const DPUNKNOWNVTBL *lpVtbl; LONG nRefs; };
 
 static DWORD dpUnknownAddRef(DPUNKNOWN *pThis)
 {
@@ -1727,7 +1726,6 @@ int dpGetInterfaceFromHandle(HANDLE hHandle, const GUID *const piid, void **cons
 	pUnknown = malloc(sizeof(DPUNKNOWN));
 	pUnknown->lpVtbl = &g_unknownVtbl;
 	pUnknown->nRefs = 1;
-	pUnknown->pBoard = pDevice->pBoard;
 	*ppv = pUnknown;
 	return S_OK;
 }
