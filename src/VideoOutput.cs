@@ -137,12 +137,14 @@ namespace jalnetor
         public void SetOutputImage(System.Drawing.Bitmap Output)
         {
             
+            // Conversion reads m_Width by m_Height pixels in rows of m_Width, so a bitmap of any
+            // other size is refused.
+            if (Output.Width != m_Width || Output.Height != m_Height)
+                throw new DeviceException();
             // The bitmap is locked as 32 bit ARGB whatever its stored format, matching the depth
             // of 32 passed to the conversion.
             System.Drawing.Imaging.BitmapData d = Output.LockBits(new System.Drawing.Rectangle(0,0,Output.Width,Output.Height),System.Drawing.Imaging.ImageLockMode.ReadOnly,System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             IntPtr Mem = jalneTorDLL.dpLockDeviceMemory(m_Mem);
-            // Conversion reads m_Width by m_Height pixels from the bitmap, so a bitmap smaller
-            // than the output size is read past its end.
             jalneTorDLL.dpColorspaceConvert(32,d.Scan0,(int)m_Width,(int)m_Height,(UInt32)colorspace.colorspacePlanarYUV,Mem);
             jalneTorDLL.dpUnlockDeviceMemory(m_Mem);
             // The bitmap stays locked until the device copy is done, so Scan0 is valid throughout.

@@ -69,6 +69,7 @@ namespace jalnetor
 				int result = jalneTorDLL.dpGetHardwareInfo(m_hDevice, pMem);
 				if(result < 0)
 				{
+					System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pMem);
 					throw new DeviceException();
 				}
 
@@ -606,6 +607,10 @@ namespace jalnetor
 
 		~MemoryDestination()
 		{
+			// The destination goes before the memory it is built on; the base finalizer then
+			// gets a zero handle.
+			jalneTorDLL.dpDeleteDest(m_hDest);
+			m_hDest = IntPtr.Zero;
 			// Frees only if allocation succeeded. If the constructor threw early, the handle is
 			// still zero.
 			if(m_hMemory != IntPtr.Zero)

@@ -60,6 +60,10 @@ namespace jalnetor.Tests
 			Assert.Equal(235, luma[100 * 720 + 600]);
 			Assert.Equal(41, luma[400 * 720 + 600]);
 			Assert.Equal(235, luma[400 * 720 + 100]);
+			using(Bitmap small = new Bitmap(360, 240))
+			{
+				Assert.Throws<DeviceException>(() => output.SetOutputImage(small));
+			}
 			output.Close();
 			output.Close();
 			device.Close();
