@@ -231,21 +231,21 @@ namespace jalnetor
 				
 				// When dwCount is 0, both arrays are empty and the handler gets an empty array
 				// instead of null.
-				var triggerData2 = new jalneTorDLL.DPTRIGGERINFO[triggerData.dwCount];
+				var nativeTriggerInfo = new jalneTorDLL.DPTRIGGERINFO[triggerData.dwCount];
 				for(int i=0; i<triggerData.dwCount; i++)
 				{
 					// Entries are read one by one at base + SizeOf(DPTRIGGERINFO) * i. The math is
 					// done in 64 bits so the address holds in a 64-bit process. For example, with
 					// an 8-byte entry, i = 2 reads at base + 16.
 					long p = triggerData.pTriggerInfo.ToInt64() + Marshal.SizeOf(typeof(jalneTorDLL.DPTRIGGERINFO)) * i;
-					triggerData2[i] = (jalneTorDLL.DPTRIGGERINFO) Marshal.PtrToStructure(new IntPtr(p), typeof(jalneTorDLL.DPTRIGGERINFO));
+					nativeTriggerInfo[i] = (jalneTorDLL.DPTRIGGERINFO) Marshal.PtrToStructure(new IntPtr(p), typeof(jalneTorDLL.DPTRIGGERINFO));
 				}
 
 				TriggerInfo[] trigInfo = new TriggerInfo[triggerData.dwCount];
 				for(int i = 0; i < triggerData.dwCount; ++i)
 				{
-					trigInfo[i].Index = (int) triggerData2[i].dwIndex;
-					trigInfo[i].State = (triggerState) triggerData2[i].dwState;
+					trigInfo[i].Index = (int) nativeTriggerInfo[i].dwIndex;
+					trigInfo[i].State = (triggerState) nativeTriggerInfo[i].dwState;
 				}
 
 				m_triggerCallback(trigInfo);
