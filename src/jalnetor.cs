@@ -64,17 +64,17 @@ namespace jalnetor
 				// Tells the native side the buffer is 960 bytes, and the buffer is allocated to
 				// that same size.
 				hwInfo.dwSize = 960;
-				IntPtr pMem = System.Runtime.InteropServices.Marshal.AllocCoTaskMem((int)hwInfo.dwSize);
-				System.Runtime.InteropServices.Marshal.StructureToPtr(hwInfo, pMem, false);
+				IntPtr pMem = Marshal.AllocCoTaskMem((int)hwInfo.dwSize);
+				Marshal.StructureToPtr(hwInfo, pMem, false);
 				int result = jalneTorDLL.dpGetHardwareInfo(m_hDevice, pMem);
 				if(result < 0)
 				{
-					System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pMem);
+					Marshal.FreeCoTaskMem(pMem);
 					throw new DeviceException();
 				}
 
-				hwInfo = (jalneTorDLL.DPHARDWAREINFOBASE)System.Runtime.InteropServices.Marshal.PtrToStructure(pMem, typeof(jalneTorDLL.DPHARDWAREINFOBASE));
-				System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pMem);
+				hwInfo = (jalneTorDLL.DPHARDWAREINFOBASE)Marshal.PtrToStructure(pMem, typeof(jalneTorDLL.DPHARDWAREINFOBASE));
+				Marshal.FreeCoTaskMem(pMem);
 
 				deviceInfo = new DeviceInfo();
 
@@ -467,8 +467,7 @@ namespace jalnetor
 			{
 				throw new DestinationException();
 			}
-			result = BitConverter.ToInt32(size, 0);
-			return result;
+			return BitConverter.ToInt32(size, 0);
 		}
 		
 		public DestinationSurface Duplicate()
