@@ -31,7 +31,7 @@ namespace jalnetor
         /// Currently the only supported flag for SourceConfiguration.ConfigurationProperties.Flags.
         /// Automatically allocates memory for the input proc amp in YVU12 color space.
         /// </summary>
-        public static readonly int Flag_SetYUVInput = (int)0x08;
+        public static readonly int Flag_SetYUVInput = 0x08;
 
         /// <summary>
         /// Local copy of the settings; changes go to the SDK only when CreateConfigurationGuid is
