@@ -141,11 +141,11 @@ namespace jalnetor
             // other size is refused.
             if (Output.Width != m_Width || Output.Height != m_Height)
                 throw new DeviceException();
-            // The bitmap is locked as 32 bit ARGB whatever its stored format, matching the depth
-            // of 32 passed to the conversion.
+            // The bitmap is locked as 32 bit ARGB whatever its stored format, matching the RGB32
+            // colorspace passed to the conversion.
             System.Drawing.Imaging.BitmapData d = Output.LockBits(new System.Drawing.Rectangle(0,0,Output.Width,Output.Height),System.Drawing.Imaging.ImageLockMode.ReadOnly,System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             IntPtr Mem = jalneTorDLL.dpLockDeviceMemory(m_Mem);
-            jalneTorDLL.dpColorspaceConvert(32,d.Scan0,(int)m_Width,(int)m_Height,(UInt32)colorspace.colorspacePlanarYUV,Mem);
+            jalneTorDLL.dpColorspaceConvert((UInt32)colorspace.colorspaceRGB32,d.Scan0,(int)m_Width,(int)m_Height,(UInt32)colorspace.colorspacePlanarYUV,Mem);
             jalneTorDLL.dpUnlockDeviceMemory(m_Mem);
             // The bitmap stays locked until the device copy is done, so Scan0 is valid throughout.
             Output.UnlockBits(d);
